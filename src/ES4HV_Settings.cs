@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Runtime.Serialization.Formatters.Binary;
 using Android.OS;
-using Android.Runtime;
 
 namespace ES4HV
 {

@@ -1590,10 +1590,10 @@ namespace ES4HV
                     if (Elm327Comm.ELM327ErrorCounter == 5) // MAGIC NUMBER!!
                     {
                         Elm327Comm.ELM327ErrorCounter = Elm327Comm.ELM327ErrorCounter + 1;
-                        Elm327Comm.Status = Elm327Comm.Elm327Status.Timeout;
+                        Elm327Comm.Status = (int)Elm327Comm.Elm327Status.TIMEOUT;
                     }
 
-                    if ((AutoTerminate) && !RecEnabled && (Elm327Comm.ELM327SupportedPids.Count > 0) && Elm327Comm.Status == Elm327Comm.Elm327Status.Timeout)
+                    if ((AutoTerminate) && !RecEnabled && (Elm327Comm.ELM327SupportedPids.Count > 0) && Elm327Comm.Status == (int)Elm327Comm.Elm327Status.TIMEOUT)
                     {
                         MainTaskTerminated(this, new EventArgs());
                     }
@@ -1670,7 +1670,7 @@ namespace ES4HV
                         obdClient.ReceiveTimeout = 3500;
                         Obd2ServerConnected = true;
                         ServConnTime = DateTime.Now;
-                        Elm327Comm.Status = Elm327Comm.Elm327Status.Connected;
+                        Elm327Comm.Status = (int)Elm327Comm.Elm327Status.CONNECTED;
 
                         ServerStateChanged(this, new EventArgs());
                         AppendLogMsg("Obd2Server service start.", true);
@@ -1699,7 +1699,7 @@ namespace ES4HV
                                     }
                                     if (Elm327Comm.IsConnecting())
                                     {
-                                        Elm327Comm.Status = Elm327Comm.Elm327Status.Started;
+                                        Elm327Comm.Status = (int)Elm327Comm.Elm327Status.CONNECTED;
                                     }
                                 }
                                 else
@@ -1736,7 +1736,7 @@ namespace ES4HV
                                         {
                                             if (Elm327Comm.IsConnecting())
                                             {
-                                                Elm327Comm.Status = Elm327Comm.Elm327Status.Started;
+                                                Elm327Comm.Status = (int)Elm327Comm.Elm327Status.CONNECTED;
                                             }
                                             // 受信したデータの処理...
                                             EC.ParseOBD2Data(resStr, ref CD);
@@ -1770,7 +1770,7 @@ namespace ES4HV
                     obdClient = null;
                     Obd2ServerConnected = false;
 
-                    Elm327Comm.Status = Elm327Comm.Elm327Status.Started;
+                    Elm327Comm.Status = (int)Elm327Comm.Elm327Status.CONNECTED;
 
                     ServerStateChanged(this, null);
                 }

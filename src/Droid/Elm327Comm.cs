@@ -4,7 +4,6 @@ using Android.Bluetooth;
 using Android.Content;
 using Android.App;
 using Android.Content.PM;
-using Android.Net;
 using Android.OS;
 using System.Text;
 using System.Collections.Generic;
@@ -117,7 +116,8 @@ namespace ES4HV.Droid
             NOT_CONNECT,
             CONNECTING,
             CONNECTED,
-            ERROR
+            ERROR,
+            TIMEOUT
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using ES4HV.Core;
 using Android.App;
 using Android.Content;
 using Android.OS;
@@ -8,7 +7,6 @@ using Android.Support.V4.App;
 using Android.Locations;
 using ES4HV.Droid.Services;
 using Android.Media;
-using Android.Speech.Tts;
 using Android.Widget;
 
 namespace ES4HV.Droid

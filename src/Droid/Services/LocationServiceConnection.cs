@@ -148,4 +148,34 @@ namespace ES4HV.Droid.Services
             this.service = service;
         }
     }
+
+    /// <summary>
+    /// Keeps the binder of the bound LocationService and raises ServiceConnected when it arrives.
+    /// </summary>
+    public class LocationServiceConnection : Java.Lang.Object, IServiceConnection
+    {
+        public event EventHandler<GPSServiceConnectedEventArgs> ServiceConnected = (e, s) => { };
+
+        public LocationServiceBinder Binder { get; private set; }
+
+        public LocationServiceConnection(LocationServiceBinder binder)
+        {
+            Binder = binder;
+        }
+
+        public void OnServiceConnected(ComponentName name, IBinder service)
+        {
+            var serviceBinder = service as LocationServiceBinder;
+            if (serviceBinder == null) return;
+
+            Binder = serviceBinder;
+            Binder.IsBound = true;
+            ServiceConnected(this, new GPSServiceConnectedEventArgs { Binder = service });
+        }
+
+        public void OnServiceDisconnected(ComponentName name)
+        {
+            if (Binder != null) Binder.IsBound = false;
+        }
+    }
 }
