@@ -328,11 +328,8 @@ namespace ES4HV.Droid
         //------------------------------------------------------------------
         private void Exit()
         {
+            // No StopSampling here: it clears the flag that MainTask.TerminateTask needs to end the loops.
             TerminateAll = true;
-            if (_MT != null)
-            {
-                _MT.StopSampling(false);
-            }
             SaveTimeCredit();
             settings.Save();
             StopService(new Intent(this, typeof(MainTaskService)));

@@ -10,6 +10,7 @@ using Android.App;
 using Android.Content;
 using Android.Locations;
 using Android.OS;
+using Android.Views;
 
 namespace Android.StandIn
 {
@@ -42,6 +43,8 @@ namespace Android.StandIn
 
         static Device()
         {
+            // A phone has more cores than this machine; the app's loops and waits hold pool threads.
+            ThreadPool.SetMinThreads(32, 32);
             // The app's own folders exist on a device.
             foreach (var folder in new[] { System.Environment.SpecialFolder.Personal, System.Environment.SpecialFolder.LocalApplicationData })
                 Directory.CreateDirectory(System.Environment.GetFolderPath(folder, System.Environment.SpecialFolderOption.DoNotVerify));
@@ -119,6 +122,13 @@ namespace Android.StandIn
                 activity.Caller.ActivityResult(activity.RequestCode, activity.ResultCode, activity.ResultData);
             if (wasTop) Top?.Resume();
         });
+
+        /// <summary>The top window's views: the last dialog shown, else the top activity.</summary>
+        public static View TopWindow => Dialogs.LastOrDefault()?.View ?? Top?.Window.DecorView;
+
+        /// <summary>The view of the top window with the id of that name.</summary>
+        public static View FindView(string idName) =>
+            TopWindow?.FindViewById<View>(ResourceId("Id", idName)) ?? throw new ArgumentException("no view " + idName);
 
         /// <summary>The Back key: closes the top dialog, else the top activity.</summary>
         public static void Back() => Post(() =>

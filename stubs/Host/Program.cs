@@ -28,18 +28,18 @@ while ((line = Console.ReadLine()) != null)
                 Device.Run(() => Device.Notification.ContentIntent.Send());
                 break;
             case "tap":
-                Device.Run(() => FindView(words[1]).PerformClick());
+                Device.Run(() => Device.FindView(words[1]).PerformClick());
                 break;
             case "pick":
                 Device.Run(() =>
                 {
-                    var list = (ListView)FindView(words[1]);
+                    var list = (ListView)Device.FindView(words[1]);
                     int position = int.Parse(words[2]);
                     list.PerformItemClick(list.Adapter.GetView(position, null, list), position, position);
                 });
                 break;
             case "type":
-                Device.Run(() => ((TextView)FindView(words[1])).Text = string.Join(" ", words.Skip(2)));
+                Device.Run(() => ((TextView)Device.FindView(words[1])).Text = string.Join(" ", words.Skip(2)));
                 break;
             case "back":
                 Device.Back();
@@ -77,17 +77,12 @@ while ((line = Console.ReadLine()) != null)
     }
 }
 
-// The top window: the last dialog shown, else the top activity.
-static View Window() => Device.Dialogs.LastOrDefault()?.View ?? Device.Top?.Window.DecorView;
-
-static View FindView(string name) => Window()?.FindViewById<View>(Device.ResourceId("Id", name)) ?? throw new ArgumentException("no view " + name);
-
 static string Screen()
 {
     var text = new StringBuilder();
     var dialog = Device.Dialogs.LastOrDefault();
     text.AppendLine(dialog != null ? "dialog " + dialog.GetType().Name : "activity " + Device.Top?.GetType().Name + (Device.Top?.Title != null ? " \"" + Device.Top.Title + "\"" : ""));
-    Dump(Window(), text);
+    Dump(Device.TopWindow, text);
     if (Device.Notification != null)
         text.AppendLine($"notification \"{Device.Notification.ContentTitle}\" \"{Device.Notification.ContentText}\"");
     return text.ToString();
