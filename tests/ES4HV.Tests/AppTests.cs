@@ -200,8 +200,9 @@ namespace ES4HV.Tests
             Device.Run(() => dialog.Show(Device.Top.FragmentManager, "Pick"));
             Pick("listViewItems", 1);
             Assert.Same(dialog, Device.Dialogs.Single());
+            Assert.Equal(0, closed);
             Tap("buttonApply");
-            Assert.Equal((true, "b", 1), (dialog.DialogResult, dialog.SelectedItem, 1));
+            Assert.Equal((true, "b", 1, 1), (dialog.DialogResult, dialog.SelectedItem, dialog.SelectedIndex, closed));
 
             // A configuration change closes a dialog without a result.
             var other = new CommonDialogFragment { Title = "Other", Message = "text" };
@@ -277,10 +278,12 @@ namespace ES4HV.Tests
             var stream = client.GetStream();
             Assert.Contains("ELM327 v1.5", Exchange(stream, "ATZ"));
             Assert.True(TestSetup.Until(() => Device.Notification.ContentText == "OBD2 Server connected. [VRPM_Srv]"));
-            // The speed is 0 for the first 5 seconds; the server drops a client silent for 3.5.
-            Thread.Sleep(2600);
+            // The speed reads 0 for the first 5 seconds, and the server drops a client silent for 3.5.
+            Thread.Sleep(1800);
             Assert.Contains("OK", Exchange(stream, "ATE0"));
-            Thread.Sleep(2600);
+            Thread.Sleep(1800);
+            Assert.Contains("ELM327 v1.5", Exchange(stream, "ATI"));
+            Thread.Sleep(1800);
             Assert.Contains("410D" + MainTask.CD.Latest.Speed.ToString("X2"), Exchange(stream, "010D"));
         }
 
