@@ -130,6 +130,13 @@ namespace Android.StandIn
         public static View FindView(string idName) =>
             TopWindow?.FindViewById<View>(ResourceId("Id", idName)) ?? throw new ArgumentException("no view " + idName);
 
+        /// <summary>A tap on item N of the list of the top window with the id of that name.</summary>
+        public static void Pick(string listIdName, int position)
+        {
+            var list = (Widget.ListView)FindView(listIdName);
+            list.PerformItemClick(list.Adapter.GetView(position, null, list), position, position);
+        }
+
         /// <summary>The Back key: closes the top dialog, else the top activity.</summary>
         public static void Back() => Post(() =>
         {

@@ -31,12 +31,7 @@ while ((line = Console.ReadLine()) != null)
                 Device.Run(() => Device.FindView(words[1]).PerformClick());
                 break;
             case "pick":
-                Device.Run(() =>
-                {
-                    var list = (ListView)Device.FindView(words[1]);
-                    int position = int.Parse(words[2]);
-                    list.PerformItemClick(list.Adapter.GetView(position, null, list), position, position);
-                });
+                Device.Run(() => Device.Pick(words[1], int.Parse(words[2])));
                 break;
             case "type":
                 Device.Run(() => ((TextView)Device.FindView(words[1])).Text = string.Join(" ", words.Skip(2)));

@@ -44,11 +44,7 @@ namespace ES4HV.Tests
             return items;
         }
 
-        static void Pick(string listId, int position) => Device.Run(() =>
-        {
-            var list = (ListView)Device.FindView(listId);
-            list.PerformItemClick(list.Adapter.GetView(position, null, list), position, position);
-        });
+        static void Pick(string listId, int position) => Device.Run(() => Device.Pick(listId, position));
 
         static string Exchange(NetworkStream stream, string command)
         {
