@@ -1840,7 +1840,7 @@ namespace ES4HV
                         var c2 = cmd.Substring(i, 2);
                         int len = Elm327Comm.DataLen(c2) * 2;
                         sText.Append(c2);
-                        i += 2;
+                        i++;
                         if (c2.Equals("0D", StringComparison.OrdinalIgnoreCase))
                         {
                             if (forceSpeedZero)
@@ -1890,7 +1890,6 @@ namespace ES4HV
                         {
                             sText.Append(0.ToString("X" + len));
                         }
-                        i += (len - 1);
                     }
                 }
             }

@@ -334,6 +334,7 @@ namespace ES4HV.Droid
             settings.Save();
             StopService(new Intent(this, typeof(MainTaskService)));
             Finish();
+            Android.OS.Process.KillProcess(Android.OS.Process.MyPid());
         }
 
         private static void SaveTimeCredit()

@@ -21,6 +21,17 @@ namespace Android.OS
     {
         public static Java.IO.File ExternalStorageDirectory => new Java.IO.File(Device.Storage);
     }
+
+    public static class Process
+    {
+        public static int MyPid() => System.Environment.ProcessId;
+
+        // Killing the app's own process ends it, as on a device.
+        public static void KillProcess(int pid)
+        {
+            if (pid == MyPid()) System.Environment.Exit(0);
+        }
+    }
 }
 
 namespace Android.Util

@@ -1,5 +1,6 @@
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using Android.App;
 using Android.Content;
 using PlayState = Android.Media.PlayState;
@@ -14,7 +15,7 @@ namespace ES4HV.Tests
 {
     /// <summary>
     /// The app as the launcher starts it, on the Android stand-in, driven through its screens; in
-    /// order, from the start to the exit.
+    /// order, from the start on (the exit, which ends the process, is among the start-command tests).
     /// </summary>
     [Collection("4 App")]
     public class AppTests
@@ -280,7 +281,11 @@ namespace ES4HV.Tests
             Thread.Sleep(1800);
             Assert.Contains("ELM327 v1.5", Exchange(stream, "ATI"));
             Thread.Sleep(1800);
-            Assert.Contains("410D" + MainTask.CD.Latest.Speed.ToString("X2"), Exchange(stream, "010D"));
+            // One request of three PIDs gets all three, the rpm the virtual one.
+            string answer = Exchange(stream, "010D0C05");
+            var match = Regex.Match(answer, "410D" + MainTask.CD.Latest.Speed.ToString("X2") + "0C([0-9A-F]{4})05" + (MainTask.CD.Latest.Coolant + 40).ToString("X2"));
+            Assert.True(match.Success, answer);
+            Assert.InRange(Convert.ToInt32(match.Groups[1].Value, 16) / 4, MainTask.CD.Latest.VRpm * 0.8, MainTask.CD.Latest.VRpm * 1.2);
         }
 
         [Fact]
@@ -309,21 +314,6 @@ namespace ES4HV.Tests
             Assert.True(TestSetup.Until(() => MainTask.TimeCredit == TimeSpan.Zero && !MainTask.EnableEffect));
             Assert.True(TestSetup.Until(() => Log.Contains("the sound effect function has been invalidated.")));
             Assert.True(TestSetup.Until(() => TestSetup.Track(AudioSelect.Sub).Volume == 0f));
-        }
-
-        [Fact]
-        public void Exit_SavesAndStopsTheServiceAndLoops()
-        {
-            Tap("buttonExit");
-            Tap("buttonApply");
-            Assert.True(MainActivity.TerminateAll);
-            Assert.Empty(Device.Activities);
-            Assert.False(Device.IsRunning(typeof(MainTaskService)));
-            Assert.Null(Device.Notification);
-            Assert.True(TestSetup.Until(() => Log.Contains("MainProccess terminated.") && Log.Contains("CommProccess terminated.") && Log.Contains("ServProccess terminated.")), Log);
-            var saved = (ES4HV_Settings.STR_TimeCredit)ES4HV_Settings.LoadFromBinaryFile(Path.Combine(ES4HV_Settings.ExtDataFolder, ES4HV_Settings.TCFileName), true);
-            Assert.Equal(TimeSpan.Zero, saved.Remain);
-            car.Stop();
         }
     }
 }
