@@ -37,6 +37,8 @@ namespace ES4HV
                 if (this.Throttle != data.Throttle) return (false);
                 if (this.Coolant != data.Coolant) return (false);
                 if (this.Battery != data.Battery) return (false);
+                if (this.ThrottleBase != data.ThrottleBase) return (false);
+                if (this.ThrottleRate != data.ThrottleRate) return (false);
 
                 return (true);
             }

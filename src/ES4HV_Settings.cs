@@ -325,7 +325,7 @@ namespace ES4HV
         {
             using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
-                BinaryFormatter formatter = new BinaryFormatter();
+                BinaryFormatter formatter = new BinaryFormatter { Binder = new SettingsBinder() };
                 if (gzip)
                 {
                     using (GZipStream inStream = new GZipStream(fs, CompressionMode.Decompress))
@@ -337,6 +337,21 @@ namespace ES4HV
                 {
                     return formatter.Deserialize(fs);
                 }
+            }
+        }
+
+        /// <summary>
+        /// The files on shared storage are read as the settings and time credit types alone.
+        /// </summary>
+        private sealed class SettingsBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                foreach (Type type in new[] { typeof(STR_Settings), typeof(STR_TimeCredit), typeof(Droid.MainActivity.Settings), typeof(Droid.MainActivity.TC) })
+                {
+                    if (type.FullName == typeName) return type;
+                }
+                throw new System.Runtime.Serialization.SerializationException("Unexpected type: " + typeName);
             }
         }
 

@@ -197,22 +197,24 @@ namespace ES4HV
             }
             set 
             {
+                // Copies of the base tables, so that AdjustFinalRatio scales them once for RpmMax.
                 if (value == 0)
                 {
-                    ES4HV.MainTask.Final = ES4HV.MainTask.Final1;
+                    ES4HV.MainTask.Final = (int[])ES4HV.MainTask.Final1.Clone();
                     ES4HV.MainTask.UpSPD = ES4HV.MainTask.UpSPD1;
                     ES4HV.MainTask.DnSPD = ES4HV.MainTask.DnSPD1;
-                    ES4HV.MainTask.UpRPM = ES4HV.MainTask.UpRPM1;
-                    ES4HV.MainTask.DnRPM = ES4HV.MainTask.DnRPM1;
+                    ES4HV.MainTask.UpRPM = (int[])ES4HV.MainTask.UpRPM1.Clone();
+                    ES4HV.MainTask.DnRPM = (int[])ES4HV.MainTask.DnRPM1.Clone();
                 }
                 else
                 {
-                    ES4HV.MainTask.Final = ES4HV.MainTask.Final2;
+                    ES4HV.MainTask.Final = (int[])ES4HV.MainTask.Final2.Clone();
                     ES4HV.MainTask.UpSPD = ES4HV.MainTask.UpSPD2;
                     ES4HV.MainTask.DnSPD = ES4HV.MainTask.DnSPD2;
-                    ES4HV.MainTask.UpRPM = ES4HV.MainTask.UpRPM2;
-                    ES4HV.MainTask.DnRPM = ES4HV.MainTask.DnRPM2;
+                    ES4HV.MainTask.UpRPM = (int[])ES4HV.MainTask.UpRPM2.Clone();
+                    ES4HV.MainTask.DnRPM = (int[])ES4HV.MainTask.DnRPM2.Clone();
                 }
+                PrevRpmMax = -1;
                 if ((ShiftIdx >= ES4HV.MainTask.Final.Length) || (SpeedIdx >= ES4HV.MainTask.Final.Length))
                 {
                     ShiftIdx = SpeedIdx = ES4HV.MainTask.Final.Length - 1;
@@ -230,6 +232,7 @@ namespace ES4HV
             if (RpmMax == PrevRpmMax)
                 return;
 
+            ATSelect = ATSelect;    // fresh copies of the selected tables
             for (int i = 0; i < Final.Length; i++)
             {
                 Final[i] = (int)(Final[i] * (float)RpmMax / 7000f);
@@ -380,6 +383,8 @@ namespace ES4HV
             Debug = 9,
         }
 
+        private static readonly object LogLock = new object();
+
         public static void AppendLogMsg(string msg, bool addTimestamp = false)
         {
             if (addTimestamp)
@@ -388,7 +393,7 @@ namespace ES4HV
             }
             Task.Run(() =>
             {
-                lock (CDLog.ConnectLog)
+                lock (LogLock)
                 {
                     CDLog.ConnectLog = msg + "\n" + CDLog.ConnectLog;
                 }
@@ -1444,7 +1449,7 @@ namespace ES4HV
                         int i = sf.GetFileLineNumber();
                         if (i > 0)
                         {
-                            lock (MainTask.CDLog.ConnectLog)
+                            lock (LogLock)
                             {
                                 MainTask.CDLog.ConnectLog
                                     = "MainProc:" + i + "." + sf.GetFileColumnNumber() + "[" + ex.Message + "]\n" + MainTask.CDLog.ConnectLog;
@@ -1613,7 +1618,7 @@ namespace ES4HV
                         int i = sf.GetFileLineNumber();
                         if (i > 0)
                         {
-                            lock (MainTask.CDLog.ConnectLog)
+                            lock (LogLock)
                             {
                                 MainTask.CDLog.ConnectLog 
                                     = "CommProc:" + i + "." + sf.GetFileColumnNumber() + "[" + ex.Message + "]\n" + MainTask.CDLog.ConnectLog;
@@ -1765,6 +1770,13 @@ namespace ES4HV
                 }
                 catch (System.Net.Sockets.SocketException)
                 {
+                    if (obdClient == null)
+                    {   // The listener did not start (port in use): it is dropped and started again on a later loop.
+                        obdServer.Stop();
+                        obdServer = null;
+                        Thread.Sleep(100);
+                        continue;
+                    }
                     obdClient.Close();
                     obdClient.Dispose();
                     obdClient = null;
@@ -1782,7 +1794,7 @@ namespace ES4HV
                         int i = sf.GetFileLineNumber();
                         if (i > 0)
                         {
-                            lock (MainTask.CDLog.ConnectLog)
+                            lock (LogLock)
                             {
                                 MainTask.CDLog.ConnectLog
                                     = "ServProc:" + i + "." + sf.GetFileColumnNumber() + "[" + ex.Message + "]\n"
@@ -1802,6 +1814,8 @@ namespace ES4HV
             if (obdClient != null && obdClient.Client != null)
             {
                 obdClient.Client.Shutdown(SocketShutdown.Both);
+                obdClient.Close();
+                obdClient = null;
             }
 
             if (obdServer != null)
@@ -2092,7 +2106,7 @@ namespace ES4HV
             try
             {
                 val += offset;
-                string strG = val.ToString("F15");
+                string strG = val.ToString("F15", System.Globalization.CultureInfo.InvariantCulture);
                 int pl = int.Parse(strG.Substring(0, strG.IndexOf('.')));
                 ulong pu = ulong.Parse(strG.Substring(strG.IndexOf(".") + 1));
                 return ((((ulong)pl) * 1000000000000000) + pu);

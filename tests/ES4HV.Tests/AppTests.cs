@@ -286,6 +286,10 @@ namespace ES4HV.Tests
             var match = Regex.Match(answer, "410D" + MainTask.CD.Latest.Speed.ToString("X2") + "0C([0-9A-F]{4})05" + (MainTask.CD.Latest.Coolant + 40).ToString("X2"));
             Assert.True(match.Success, answer);
             Assert.InRange(Convert.ToInt32(match.Groups[1].Value, 16) / 4, MainTask.CD.Latest.VRpm * 0.8, MainTask.CD.Latest.VRpm * 1.2);
+
+            // With the server connected the 10-speed table is in use, scaled to RpmMax like the 6-speed one was.
+            int[] Table(string name) => (int[])typeof(MainTask).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            Assert.Equal(Table("Final2").Select(f => (int)(f * (float)MainTask.RpmMax / 7000f)), Table("Final"));
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Runtime.Serialization;
 using Android.StandIn;
 using ES4HV.Droid;
 using Xunit;
@@ -73,6 +74,22 @@ namespace ES4HV.Tests
             Assert.Equal(("OLD", "CAR,01:02", 1, 7000), (loaded.ES_Name, loaded.BT_Name, loaded.OpeMode, loaded.RpmMax));
             // The fields the older format lacks keep their values.
             Assert.Equal(33, loaded.SubVolume);
+        }
+
+        [Serializable]
+        public class OtherType
+        {
+            public static bool Read;
+            [OnDeserialized] void Done(StreamingContext context) => Read = true;
+        }
+
+        [Fact]
+        public void Load_LeavesAFileOfAnotherTypeUnread()
+        {
+            ES4HV_Settings.SaveToBinaryFile(new OtherType(), path);
+            settings.Load();
+            settings.Load(0, true);
+            Assert.False(OtherType.Read);
         }
     }
 }
