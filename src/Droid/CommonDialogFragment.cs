@@ -49,7 +49,7 @@ namespace ES4HV.Droid
 
             //// Setup your dialog (remove default title etc.)
             dialog.Window.RequestFeature(WindowFeatures.NoTitle);
-            dialog.Window.SetFlags(WindowManagerFlags.Fullscreen, WindowManagerFlags.LayoutInScreen);
+            dialog.Window.SetFlags(WindowManagerFlags.Fullscreen, WindowManagerFlags.Fullscreen);
             dialog.SetContentView(Resource.Layout.CommonDialog);
             // Hide the dialogs window background
             var background = new ColorDrawable(Android.Graphics.Color.Transparent);

@@ -16,7 +16,7 @@ namespace ES4HV.Droid
     /// Handling orientation and keyboard changes itself keeps the activity, and its result, from
     /// being recreated on rotation.
     /// </summary>
-    [Activity(Label = "@string/select_device", Theme = "@android:style/Theme.Dialog", ConfigurationChanges = ConfigChanges.Orientation | ConfigChanges.KeyboardHidden)]
+    [Activity(Label = "@string/select_device", Theme = "@android:style/Theme.Dialog", ConfigurationChanges = ConfigChanges.Orientation | ConfigChanges.ScreenSize | ConfigChanges.KeyboardHidden)]
     public class DeviceListActivity : Activity
     {
         // Debugging

@@ -193,7 +193,7 @@ namespace ES4HV.Droid
                 int port = 35000;
                 if (TargetTcpPort != port.ToString())
                 {
-                    int.TryParse(TargetTcpPort, out port);
+                    if (!int.TryParse(TargetTcpPort, out port)) port = 35000;
                 }
                 try
                 {
@@ -439,6 +439,7 @@ namespace ES4HV.Droid
                             }
                         }
                     }
+                    else throw new System.IO.IOException("Connection closed by the adapter.");
                 }
                 catch (Exception ex)
                 {
@@ -504,7 +505,7 @@ namespace ES4HV.Droid
                         else
                         {
                             BtSocket.OutputStream.WriteAsync(sbuff, 0, sbuff.Length, cancelRequestMain.Token).Wait(1000, cancelRequestMain.Token);
-                            BtSocket.OutputStream.Close();
+                            BtSocket.OutputStream.Flush();
                         }
                      });
                     task.Start();

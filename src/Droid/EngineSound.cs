@@ -86,12 +86,10 @@ namespace ES4HV.Droid
                 if (wav.Length < 45 || (wav[36] != 100 || wav[37] != 97 || wav[38] != 116 || wav[39] != 97))
                 {
                     ServiceMassageReceived(this, new EngineSoundMessageEventArgs { Message = "File is corrupted." });
-                    return wav;
+                    return null;
                 }
                 if (!notApply)
                 {
-                    // The reported corrupt bytes are still returned, so callers get the raw file
-                    // even when no track was set up.
                     SetupAudioTrack(selector, wav, false);
                 }
             }
@@ -183,9 +181,9 @@ namespace ES4HV.Droid
                     return;
                 }
 
-                // Frames in the buffer. For example, 8192 bytes of 16-bit stereo give 8192/2/2 =
-                // 2048.
-                var samples = chunk_size_256 / (channel == ChannelOut.Mono ? 1 : 2) / (encoding == Android.Media.Encoding.Pcm8bit ? 1 : 2);
+                // Frames in the buffer of the mono track. For example, 8192 bytes of 16-bit give
+                // 8192/2 = 4096.
+                var samples = chunk_size_256 / (encoding == Android.Media.Encoding.Pcm8bit ? 1 : 2);
 
                 if (ATrack[(int)selector] == null)
                 {
@@ -204,6 +202,7 @@ namespace ES4HV.Droid
                 // SetFreqAndVolume.
                 ATrack[(int)selector].SetStereoVolume(0f, 0f);
                 ATrack[(int)selector].SetPlaybackRate(1);
+                CurrentFreq[(int)selector] = 1;
                 ATrack[(int)selector].Write(data, 0, chunk_size_256);
                 // A loop count of -1 loops from frame 0 to samples without end.
                 ATrack[(int)selector].SetLoopPoints(0, samples, -1);
@@ -225,8 +224,7 @@ namespace ES4HV.Droid
 
         public TrackStatus SetPlaybackRate(AudioSelect selector, int freq)
         {
-            // Cached value avoids repeated native calls. A new track starts at rate 1 without
-            // resetting CurrentFreq, so a repeated freq is skipped.
+            // Cached value avoids repeated native calls; a new track sets it to its rate 1.
             if (freq == CurrentFreq[(int)selector])
                 return TrackStatus.Success;
 
@@ -391,7 +389,7 @@ namespace ES4HV.Droid
                 // is read only once.
                 byte[] wav = SetupAudioTrack(AudioSelect.Main, ES_Wave[SelectedWaveIndex]);
 
-                if (SetFreqAndVolume(AudioSelect.Main, BASE_FREQ, 0) != TrackStatus.Success)
+                if (wav == null || SetFreqAndVolume(AudioSelect.Main, BASE_FREQ, 0) != TrackStatus.Success)
                 {
                     return false;
                 }

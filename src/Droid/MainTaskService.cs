@@ -36,6 +36,7 @@ namespace ES4HV.Droid
         public event EventHandler<EventArgs> ServerStateChanged;
         private event EventHandler<GPSServiceMessageEventArgs> GS_ServiceMassageReceived;
         private event EventHandler<GPSServiceConnectedEventArgs> GS_LocationServiceConnected;
+        private EventHandler<EventArgs> MT_MainTaskTerminated;
 
         //------------------------------------------------------------------
         // Restart waiting time
@@ -60,7 +61,8 @@ namespace ES4HV.Droid
 
             _MT.StartTask();
             // When the main task ends on its own, the service runs its own teardown.
-            _MT.MainTaskTerminated += (sender, e) => { OnDestroy(); };
+            MT_MainTaskTerminated = (sender, e) => { OnDestroy(); };
+            _MT.MainTaskTerminated += MT_MainTaskTerminated;
 
             //------------------------------------------------------------------
             // Audio output device change detection receiver registration
@@ -156,6 +158,15 @@ namespace ES4HV.Droid
         public override void OnDestroy()
         {
             base.OnDestroy();
+
+            _MT.MainTaskTerminated -= MT_MainTaskTerminated;
+
+            // The receiver goes with this service; the next one registers its own.
+            if (AudioDevBroadcast != null)
+            {
+                UnregisterReceiver(AudioDevBroadcast);
+                AudioDevBroadcast = null;
+            }
 
             //Release server Connection Status Change
             if (this.ServerStateChanged != null)
@@ -323,10 +334,10 @@ namespace ES4HV.Droid
                     //Restart the sound effect
                     if (AudioRestartTime <= DateTime.Now)
                     {
-                        _MT.SetupEngineSounds(ES.SelectedEsName(), true);
-                        // Resets to "none pending" so no other waiting task restarts the sounds a
-                        // second time.
+                        // Resets to "none pending" before the restart, so that a broadcast during
+                        // the restart keeps its own deadline and its task restarts the sounds again.
                         AudioRestartTime = DateTime.MaxValue;
+                        _MT.SetupEngineSounds(ES.SelectedEsName(), true);
                     }
                 });
             }

@@ -90,6 +90,8 @@ namespace Android.Content
             return null;
         }
 
+        public void UnregisterReceiver(BroadcastReceiver receiver) => Device.UnregisterReceiver(receiver);
+
         public void SendBroadcast(Intent intent) => Device.Broadcast(intent);
         public Java.Lang.Object GetSystemService(string name) => Device.SystemService(name);
     }
@@ -97,7 +99,7 @@ namespace Android.Content
 
 namespace Android.Content.PM
 {
-    [Flags] public enum ConfigChanges { KeyboardHidden = 32, Orientation = 128 }
+    [Flags] public enum ConfigChanges { KeyboardHidden = 32, Orientation = 128, ScreenSize = 1024 }
 }
 
 namespace Android.Content.Res

@@ -186,6 +186,8 @@ namespace Android.StandIn
         // ---- broadcasts and location ----
         internal static void RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) => Post(() => receivers.Add((receiver, filter)));
 
+        internal static void UnregisterReceiver(BroadcastReceiver receiver) => Post(() => receivers.RemoveAll(r => r.Receiver == receiver));
+
         internal static void Broadcast(Intent intent) => Post(() =>
         {
             foreach (var (receiver, filter) in receivers.ToList())

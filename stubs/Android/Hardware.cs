@@ -59,8 +59,8 @@ namespace Android.Bluetooth
         public BluetoothSocket CreateRfcommSocketToServiceRecord(Java.Util.UUID uuid) => new BluetoothSocket(endpoint);
     }
 
-    /// <summary>A TCP link to host:port. Closing the stream it hands out leaves the link up; when the
-    /// far end closes it, a read fails with an IOException and IsConnected turns false.</summary>
+    /// <summary>A TCP link to host:port. Closing a stream it hands out closes the socket, as on a device;
+    /// when the far end closes it, a read fails with an IOException and IsConnected turns false.</summary>
     public sealed class BluetoothSocket : Java.Lang.Object
     {
         readonly string host;
@@ -121,7 +121,7 @@ namespace Android.Bluetooth
             public override void Flush() => link.Flush();
             public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
             public override void SetLength(long value) => throw new NotSupportedException();
-            protected override void Dispose(bool disposing) { }
+            protected override void Dispose(bool disposing) => socket.Close();
         }
     }
 }
@@ -141,7 +141,7 @@ namespace Android.Media
         public const string ActionAudioBecomingNoisy = "android.media.AUDIO_BECOMING_NOISY";
     }
 
-    /// <summary>Keeps what a track is told (playing, playback rate, volume) and plays nothing.</summary>
+    /// <summary>Keeps what a track is told (playing, playback rate, volume, loop end) and plays nothing.</summary>
     public class AudioTrack : Java.Lang.Object
     {
         public AudioTrack(Stream streamType, int sampleRateInHz, ChannelOut channelConfig, Encoding audioFormat, int bufferSizeInBytes, AudioTrackMode mode)
@@ -154,6 +154,7 @@ namespace Android.Media
         public PlayState PlayState { get; private set; } = PlayState.Stopped;
         public int PlaybackRate { get; private set; }
         public float Volume { get; private set; } = 1;
+        public int LoopEnd { get; private set; }
 
         /// <summary>A buffer of 40 ms.</summary>
         public static int GetMinBufferSize(int sampleRateInHz, ChannelOut channelConfig, Encoding audioFormat) =>
@@ -179,8 +180,12 @@ namespace Android.Media
             return TrackStatus.Success;
         }
 
-        public TrackStatus SetLoopPoints(int startInFrames, int endInFrames, int loopCount) =>
-            State == AudioTrackState.Initialized ? TrackStatus.Success : TrackStatus.ErrorInvalidOperation;
+        public TrackStatus SetLoopPoints(int startInFrames, int endInFrames, int loopCount)
+        {
+            if (State != AudioTrackState.Initialized) return TrackStatus.ErrorInvalidOperation;
+            LoopEnd = endInFrames;
+            return TrackStatus.Success;
+        }
 
         public void Play() => PlayState = Initialized() ? PlayState.Playing : PlayState;
         public void Stop() => PlayState = Initialized() ? PlayState.Stopped : PlayState;

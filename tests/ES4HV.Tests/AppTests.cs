@@ -97,6 +97,25 @@ namespace ES4HV.Tests
             ES.ServiceMassageReceived -= listen;
             Assert.Equal("File is corrupted.", message);
             Assert.Same(main, TestSetup.Track(AudioSelect.Main));
+            // A sound whose file is refused is not selected, and no track is built from it.
+            var sub = TestSetup.Track(AudioSelect.Sub);
+            var waves = EngineSound.ES_Wave;
+            ES.SetAudioData(waves.Append(corrupt).ToArray());
+            lock (ES.LockObject)
+                Assert.False(ES.SelectEsByName("corrupt"));
+            Assert.Same(sub, TestSetup.Track(AudioSelect.Sub));
+            ES.SetAudioData(waves);
+
+            // A stereo file on the mono track loops over all of its buffer, two bytes a frame; the
+            // track built anew takes the rate asked for next, even the one its old track had.
+            byte[] stereo = File.ReadAllBytes(EngineSound.ES_Wave[0]);
+            stereo[22] = 2;
+            File.WriteAllBytes(corrupt, stereo);
+            ES.SetPlaybackRate(AudioSelect.Turbo, EngineSound.BASE_FREQ);
+            ES.SetupAudioTrack(AudioSelect.Turbo, corrupt);
+            Assert.Equal(BitConverter.ToInt32(stereo, 40) / 2, TestSetup.Track(AudioSelect.Turbo).LoopEnd);
+            ES.SetPlaybackRate(AudioSelect.Turbo, EngineSound.BASE_FREQ);
+            Assert.Equal(EngineSound.BASE_FREQ, TestSetup.Track(AudioSelect.Turbo).PlaybackRate);
 
             lock (ES.LockObject)
                 Assert.True(ES.SelectEsByName("DEFAULT", EngineSound.TurboWave, EngineSound.BlowoffWave));

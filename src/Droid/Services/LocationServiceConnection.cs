@@ -14,6 +14,7 @@ namespace ES4HV.Droid.Services
         private static GpsService _singletonInstance = new GpsService();
 
         protected static LocationServiceConnection locationServiceConnection;
+        private EventHandler<GPSServiceConnectedEventArgs> onServiceConnected;
 
         public static GpsService GetInstance
         {
@@ -57,7 +58,7 @@ namespace ES4HV.Droid.Services
                 locationServiceConnection = new LocationServiceConnection(null);
             }
 
-            locationServiceConnection.ServiceConnected += (object sender, GPSServiceConnectedEventArgs e) =>
+            locationServiceConnection.ServiceConnected += onServiceConnected = (object sender, GPSServiceConnectedEventArgs e) =>
             {
                 // The connected event is raised before the status message.
                 LocationServiceConnected.Invoke(this, e);
@@ -106,6 +107,10 @@ namespace ES4HV.Droid.Services
             {
                 GetInstance.LocationService.Stop();
             }
+
+            // A disposed connection cannot bind again, so the next Start binds a new one.
+            locationServiceConnection = new LocationServiceConnection(null);
+            locationServiceConnection.ServiceConnected += GetInstance.onServiceConnected;
         }
     }
 
