@@ -72,7 +72,7 @@ namespace ES4HV.Droid
 
         public event EventHandler<ECResponseEventArgs> BTResponseReceived = delegate { };
 
-        public event EventHandler<Elm327CommMessageEventArgs> ServiceMassageReceived = delegate { };
+        public event EventHandler<Elm327CommMessageEventArgs> ServiceMessageReceived = delegate { };
 
         public DateTime LastRecvTimeThrotleData = DateTime.Now;
 
@@ -197,7 +197,7 @@ namespace ES4HV.Droid
                 }
                 try
                 {
-                    ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "[" + TargetIpAddress + ":" + TargetTcpPort + "] Connecting..." });
+                    ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "[" + TargetIpAddress + ":" + TargetTcpPort + "] Connecting..." });
                     // Thanks; http://stackoverflow.com/questions/15079503/tcpclient-timeout
                     step = 1;
                     tcpClient = new TcpClient();
@@ -218,7 +218,7 @@ namespace ES4HV.Droid
                     // After a failed TCP connect, later attempts fall back to Bluetooth.
                     EnableTcpIp = false;
                     string msg = "Failed to connect to [" + TargetIpAddress + ":" + TargetTcpPort + "] (" + e.Message + ")";
-                    ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = msg });
+                    ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = msg });
                     Dispose(true);
                     Status = (int)Elm327Status.ERROR;
                     return false;
@@ -291,7 +291,7 @@ namespace ES4HV.Droid
                     step = 9;
                     if ((BtSocket != null) && (BtSocket.IsConnected == false))
                     {
-                        ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "[" + name + "] Connecting..." });
+                        ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "[" + name + "] Connecting..." });
                         step = 10;
                         Task task = BtSocket.ConnectAsync();
                         // The RFCOMM connect is limited to 13 seconds; cancelling the token aborts
@@ -326,7 +326,7 @@ namespace ES4HV.Droid
             catch (Exception e)
             {
                 string msg = "Failed to connect to [" + name + "] (" + e.Message + ")";
-                ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = msg });
+                ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = msg });
                 Dispose(true);
             }
             return false;
@@ -449,7 +449,7 @@ namespace ES4HV.Droid
                     {
                         if ((cancelRequestMain != null) && (cancelRequestMain.IsCancellationRequested == false))
                         {
-                            ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "ReceiverTask abnormal terminated. [" + ex.Message + "]" });
+                            ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "ReceiverTask abnormal terminated. [" + ex.Message + "]" });
                             ECLogging.Add(DateTime.Now.ToString("HHmmss.fff") + " R:" + ex.Message);
                             break;
                         }
@@ -526,7 +526,7 @@ namespace ES4HV.Droid
                     {
                         if ((cancelRequestMain != null) && (cancelRequestMain.IsCancellationRequested == false))
                         {
-                            ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "Sending error.[" + e.Message + "]" });
+                            ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "Sending error.[" + e.Message + "]" });
                             ECLogging.Add(DateTime.Now.ToString("HHmmss.fff") + " S:" + e.Message);
                             if (AutoReconnect == true)
                             {
@@ -649,7 +649,7 @@ namespace ES4HV.Droid
                 catch(Exception e)
                 {
                     Status = (int)Elm327Status.ERROR;
-                    ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "ELM327 setup error. [" + e.Message + "]" });
+                    ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "ELM327 setup error. [" + e.Message + "]" });
                 }
                 });
             return (Elm327Status)Status;
@@ -710,7 +710,7 @@ namespace ES4HV.Droid
                     response.AddRange(WaitResponseOBDII(timeout, commandStr));
                     if(response.Count == 0)
                     {
-                        ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "No response from ELM327 device. retry=" + retryCount });
+                        ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "No response from ELM327 device. retry=" + retryCount });
                     }
                     else
                     {
@@ -726,7 +726,7 @@ namespace ES4HV.Droid
                             sendSucceeded = true;
                         }
                         ELM327Version = recvStr.Replace("ELM327", "").ToUpper();
-                        ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "ELM327 device version : " + ELM327Version });
+                        ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "ELM327 device version : " + ELM327Version });
                         break;
                     }
                 }
@@ -748,7 +748,7 @@ namespace ES4HV.Droid
                 if(response[0].Contains("?"))
                 {
                     nonGenuine = true;
-                    ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "!!! This ELM327 device is Non-genuine. !!!" });
+                    ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "!!! This ELM327 device is Non-genuine. !!!" });
                 }
             }
 
@@ -811,7 +811,7 @@ namespace ES4HV.Droid
                     {
                         OBD2Protocol = res;
                     }
-                    ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "OBD2 Protocol : " + OBD2Protocol });
+                    ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "OBD2 Protocol : " + OBD2Protocol });
                 }
             }
 
@@ -887,7 +887,7 @@ namespace ES4HV.Droid
                     if (dbgMode)
                     {
                         var compareStr = "Supported PID[01-20] : " + bits.Substring(0, 8) + " " + bits.Substring(8, 8) + " " + bits.Substring(16, 8) + " " + bits.Substring(24, 8);
-                        ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = compareStr });
+                        ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = compareStr });
                     }
                 }
             }
@@ -915,7 +915,7 @@ namespace ES4HV.Droid
                      if (dbgMode)
                     {
                         var compareStr = "Supported PID[21-40] : " + bits.Substring(0, 8) + " " + bits.Substring(8, 8) + " " + bits.Substring(16, 8) + " " + bits.Substring(24, 8);
-                        ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = compareStr });
+                        ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = compareStr });
                     }
                 }
             }
@@ -954,7 +954,7 @@ namespace ES4HV.Droid
                     if (dbgMode)
                     {
                         var compareStr = "Supported PID[41-60] : " + bits.Substring(0, 8) + " " + bits.Substring(8, 8) + " " + bits.Substring(16, 8) + " " + bits.Substring(24, 8);
-                        ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = compareStr });
+                        ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = compareStr });
                     }
                 }
             }
@@ -967,23 +967,23 @@ namespace ES4HV.Droid
                 response.AddRange(WaitResponseOBDII(timeout, commandStr));
             }
 
-            if (enable0104 > 1) ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:0104 (Engine load)" });
-            if (enable0105 > 1) ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:0105 (Engine coolant temp.)" });
-            if (enable010C > 1) ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:010C (Engine RPM)" });
-            if (enable010D > 1) ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:010D (Vehicle speed)" });
-            if (enable0111 > 1) ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:0111 (Throttle position)" });
-            if (enable0143 > 1) ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:0143 (Absolute load)" });
-            if (enable0145 > 1) ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:0145 (Relative throttle pos.)" });
-            if (enable0147 > 1) ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:0147 (Absolute throttle pos.B)" });
-            if (enable0148 > 1) ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:0148 (Absolute throttle pos.C)" });
-            if (enable0149 > 1) ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:0149 (Accelerator pedal pos.D)" });
-            if (enable014A > 1) ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:014A (Accelerator pedal pos.E)" });
-            if (enable014B > 1) ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:014B (Accelerator pedal pos.F)" });
-            if (enable014C > 1) ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:014C (Commanded throttle actuator)" });
-            if (enable015B > 1) ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:015B (Hybrid battery SOC)" });
+            if (enable0104 > 1) ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:0104 (Engine load)" });
+            if (enable0105 > 1) ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:0105 (Engine coolant temp.)" });
+            if (enable010C > 1) ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:010C (Engine RPM)" });
+            if (enable010D > 1) ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:010D (Vehicle speed)" });
+            if (enable0111 > 1) ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:0111 (Throttle position)" });
+            if (enable0143 > 1) ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:0143 (Absolute load)" });
+            if (enable0145 > 1) ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:0145 (Relative throttle pos.)" });
+            if (enable0147 > 1) ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:0147 (Absolute throttle pos.B)" });
+            if (enable0148 > 1) ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:0148 (Absolute throttle pos.C)" });
+            if (enable0149 > 1) ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:0149 (Accelerator pedal pos.D)" });
+            if (enable014A > 1) ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:014A (Accelerator pedal pos.E)" });
+            if (enable014B > 1) ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:014B (Accelerator pedal pos.F)" });
+            if (enable014C > 1) ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:014C (Commanded throttle actuator)" });
+            if (enable015B > 1) ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "PID:015B (Hybrid battery SOC)" });
 
             ret = (enable010D > 1);
-            ServiceMassageReceived(this, new Elm327CommMessageEventArgs() { Message = "ELM327 device status : " + ((ret == true) ? "Good" : (nonGenuine ? "Non-genuine" : "Error")) });
+            ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "ELM327 device status : " + ((ret == true) ? "Good" : (nonGenuine ? "Non-genuine" : "Error")) });
             // Non-genuine adapters may not report the bitmaps reliably, so every PID used here is
             // assumed supported and setup is reported as successful.
             if (nonGenuine)

@@ -34,7 +34,7 @@ namespace ES4HV.Droid
         public static string TurboWave = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "EngineSounds", "Turbo.wav");
         public static string BlowoffWave = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "EngineSounds", "Blowoff.wav");
 
-        public event EventHandler<EngineSoundMessageEventArgs> ServiceMassageReceived = (e, s) => { };
+        public event EventHandler<EngineSoundMessageEventArgs> ServiceMessageReceived = (e, s) => { };
 
         static EngineSound _singletonInstance = null;
         public bool MuteAllRequested = false;
@@ -85,7 +85,7 @@ namespace ES4HV.Droid
                 // header layout passes, so a WAV with extra chunks is rejected.
                 if (wav.Length < 45 || (wav[36] != 100 || wav[37] != 97 || wav[38] != 116 || wav[39] != 97))
                 {
-                    ServiceMassageReceived(this, new EngineSoundMessageEventArgs { Message = "File is corrupted." });
+                    ServiceMessageReceived(this, new EngineSoundMessageEventArgs { Message = "File is corrupted." });
                     return null;
                 }
                 if (!notApply)
@@ -95,7 +95,7 @@ namespace ES4HV.Droid
             }
             catch (Exception ex)
             {
-                ServiceMassageReceived(this, new EngineSoundMessageEventArgs { Message = ex.Message });
+                ServiceMessageReceived(this, new EngineSoundMessageEventArgs { Message = ex.Message });
             }
             return wav;
         }
@@ -177,7 +177,7 @@ namespace ES4HV.Droid
                 // Checked after doubling, so a short clip may pass only because it was duplicated.
                 if (chunk_size_256 < minBufferSize)
                 {
-                    ServiceMassageReceived(this, new EngineSoundMessageEventArgs { Message = "File is corrupted. (data shortage)" });
+                    ServiceMessageReceived(this, new EngineSoundMessageEventArgs { Message = "File is corrupted. (data shortage)" });
                     return;
                 }
 
@@ -211,7 +211,7 @@ namespace ES4HV.Droid
             }
             catch (Exception e)
             {
-                ServiceMassageReceived(this, new EngineSoundMessageEventArgs { Message = e.Message });
+                ServiceMessageReceived(this, new EngineSoundMessageEventArgs { Message = e.Message });
             }
 
             return;
@@ -243,7 +243,7 @@ namespace ES4HV.Droid
 
                 if (ATrack[(int)selector].SetPlaybackRate(freq) < 0)
                 {
-                    ServiceMassageReceived(this, new EngineSoundMessageEventArgs { Message = "PlaybackRateError" });
+                    ServiceMessageReceived(this, new EngineSoundMessageEventArgs { Message = "PlaybackRateError" });
                     return TrackStatus.ErrorInvalidOperation;
                 }
                 return TrackStatus.Success;
@@ -269,7 +269,7 @@ namespace ES4HV.Droid
 
                 if (ATrack[(int)selector].SetStereoVolume(CurrentVolume[(int)selector], CurrentVolume[(int)selector]) != TrackStatus.Success)
                 {
-                    ServiceMassageReceived(this, new EngineSoundMessageEventArgs { Message = "VolumeError" });
+                    ServiceMessageReceived(this, new EngineSoundMessageEventArgs { Message = "VolumeError" });
                     return TrackStatus.ErrorInvalidOperation;
                 }
                 return TrackStatus.Success;

@@ -141,12 +141,12 @@ namespace ES4HV.Droid
             ApplyConnectionSettings();
 
             // Removed before added, so a second start leaves one subscription each.
-            Elm327Comm.GetInstance.ServiceMassageReceived -= Elm327CommMessage;
-            Elm327Comm.GetInstance.ServiceMassageReceived += Elm327CommMessage;
-            EngineSound.GetInstance.ServiceMassageReceived -= EngineSoundMessage;
-            EngineSound.GetInstance.ServiceMassageReceived += EngineSoundMessage;
-            GpsService.GetInstance.ServiceMassageReceived -= GpsMessage;
-            GpsService.GetInstance.ServiceMassageReceived += GpsMessage;
+            Elm327Comm.GetInstance.ServiceMessageReceived -= Elm327CommMessage;
+            Elm327Comm.GetInstance.ServiceMessageReceived += Elm327CommMessage;
+            EngineSound.GetInstance.ServiceMessageReceived -= EngineSoundMessage;
+            EngineSound.GetInstance.ServiceMessageReceived += EngineSoundMessage;
+            GpsService.GetInstance.ServiceMessageReceived -= GpsMessage;
+            GpsService.GetInstance.ServiceMessageReceived += GpsMessage;
 
             //------------------------------------------------------------------
             // Main task service

@@ -34,7 +34,7 @@ namespace ES4HV.Droid
         private static DateTime AudioRestartTime = DateTime.MaxValue;
         private Android.Support.V4.App.NotificationCompat.Builder notiBuilder;
         public event EventHandler<EventArgs> ServerStateChanged;
-        private event EventHandler<GPSServiceMessageEventArgs> GS_ServiceMassageReceived;
+        private event EventHandler<GPSServiceMessageEventArgs> GS_ServiceMessageReceived;
         private event EventHandler<GPSServiceConnectedEventArgs> GS_LocationServiceConnected;
         private EventHandler<EventArgs> MT_MainTaskTerminated;
 
@@ -182,10 +182,10 @@ namespace ES4HV.Droid
 
             // Handlers are detached from GS before the fields are cleared, so GS no longer calls
             // back into this destroyed service.
-            if (GS_ServiceMassageReceived != null)
+            if (GS_ServiceMessageReceived != null)
             {
-                if (GS != null) GS.ServiceMassageReceived -= GS_ServiceMassageReceived;
-                GS_ServiceMassageReceived = null;
+                if (GS != null) GS.ServiceMessageReceived -= GS_ServiceMessageReceived;
+                GS_ServiceMessageReceived = null;
             }
 
             if (GS_LocationServiceConnected != null)
@@ -252,8 +252,8 @@ namespace ES4HV.Droid
 
             // The text is, for example, "OBD2 Server connected. [<mode>]", rebuilt on every server
             // state change.
-            string MassgeText = (MainTask.Obd2ServerConnected) ? "OBD2 Server connected." : "Service running.";
-            MassgeText += (" [" + MainTask.OpeMode.ToString() + "]");
+            string messageText = (MainTask.Obd2ServerConnected) ? "OBD2 Server connected." : "Service running.";
+            messageText += (" [" + MainTask.OpeMode.ToString() + "]");
 
             string verString = "";
 
@@ -268,7 +268,7 @@ namespace ES4HV.Droid
             {
                 notiBuilder = new NotificationCompat.Builder(context)
                         .SetContentTitle("ES4HV" + " (V" + MainActivity.APP_VERSION.ToString("D3") + verString + ")")
-                        .SetContentText(MassgeText)
+                        .SetContentText(messageText)
                         .SetContentIntent(resultPendingIntent)
                         .SetSmallIcon(ES4HV.Droid.Resource.Drawable.ic_notification);
                 // The drawable id is reused as the notification id. Each call with the same id
@@ -288,7 +288,7 @@ namespace ES4HV.Droid
 
                 Notification notification = new Notification.Builder(this, channelId)
                         .SetContentTitle("ES4HV" + " (V" + MainActivity.APP_VERSION.ToString("D3") + verString + ")")
-                        .SetContentText(MassgeText)
+                        .SetContentText(messageText)
                         .SetSmallIcon(ES4HV.Droid.Resource.Drawable.ic_notification)
                         .SetContentIntent(resultPendingIntent)
                         .SetOngoing(true)

@@ -89,12 +89,12 @@ namespace ES4HV.Tests
             var ES = EngineSound.GetInstance;
             string message = null;
             EventHandler<EngineSoundMessageEventArgs> listen = (sender, e) => message = e.Message;
-            ES.ServiceMassageReceived += listen;
+            ES.ServiceMessageReceived += listen;
             string corrupt = Path.Combine(TestSetup.Folder, "corrupt.wav");
             File.WriteAllBytes(corrupt, new byte[100]);
             var main = TestSetup.Track(AudioSelect.Main);
             ES.SetupAudioTrack(AudioSelect.Main, corrupt);
-            ES.ServiceMassageReceived -= listen;
+            ES.ServiceMessageReceived -= listen;
             Assert.Equal("File is corrupted.", message);
             Assert.Same(main, TestSetup.Track(AudioSelect.Main));
             // A sound whose file is refused is not selected, and no track is built from it.

@@ -11,7 +11,7 @@ namespace ES4HV.Tests
 
         public Elm327CommTests()
         {
-            EC.ServiceMassageReceived += (sender, e) => { lock (messages) messages.Add(e.Message); };
+            EC.ServiceMessageReceived += (sender, e) => { lock (messages) messages.Add(e.Message); };
         }
 
         async Task<Elm327Comm.Elm327Status> ConnectOverTcp(int port)

@@ -48,7 +48,7 @@ namespace ES4HV.Droid.Services
         /// <summary>
         /// Starting each event with an empty handler lets Invoke run with no subscribers.
         /// </summary>
-        public event EventHandler<GPSServiceMessageEventArgs> ServiceMassageReceived = (e, s) => { };
+        public event EventHandler<GPSServiceMessageEventArgs> ServiceMessageReceived = (e, s) => { };
         public event EventHandler<GPSServiceConnectedEventArgs> LocationServiceConnected = (e, s) => { };
 
         protected GpsService()
@@ -63,7 +63,7 @@ namespace ES4HV.Droid.Services
                 // The connected event is raised before the status message.
                 LocationServiceConnected.Invoke(this, e);
 
-                ServiceMassageReceived.Invoke(this, new GPSServiceMessageEventArgs { Message = "GPS connected." });
+                ServiceMessageReceived.Invoke(this, new GPSServiceMessageEventArgs { Message = "GPS connected." });
             };
         }
 
