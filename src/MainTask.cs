@@ -169,7 +169,7 @@ namespace ES4HV
         public  static int           SubVolume { get; set; } = 60;
 
         public  static bool          EnableShift { get; set; } = false;
-        public  static int           ShiftVolume { get; set; } = LOG_REC_MAX;
+        public  static int           ShiftVolume { get; set; } = 50;
 
         public  static bool          EnableTurbo { get; set; } = false;
         public  static int           TurboVolume { get; set; } = 0;
@@ -200,24 +200,24 @@ namespace ES4HV
                 // Copies of the base tables, so that AdjustFinalRatio scales them once for RpmMax.
                 if (value == 0)
                 {
-                    ES4HV.MainTask.Final = (int[])ES4HV.MainTask.Final1.Clone();
-                    ES4HV.MainTask.UpSPD = ES4HV.MainTask.UpSPD1;
-                    ES4HV.MainTask.DnSPD = ES4HV.MainTask.DnSPD1;
-                    ES4HV.MainTask.UpRPM = (int[])ES4HV.MainTask.UpRPM1.Clone();
-                    ES4HV.MainTask.DnRPM = (int[])ES4HV.MainTask.DnRPM1.Clone();
+                    Final = (int[])Final1.Clone();
+                    UpSPD = UpSPD1;
+                    DnSPD = DnSPD1;
+                    UpRPM = (int[])UpRPM1.Clone();
+                    DnRPM = (int[])DnRPM1.Clone();
                 }
                 else
                 {
-                    ES4HV.MainTask.Final = (int[])ES4HV.MainTask.Final2.Clone();
-                    ES4HV.MainTask.UpSPD = ES4HV.MainTask.UpSPD2;
-                    ES4HV.MainTask.DnSPD = ES4HV.MainTask.DnSPD2;
-                    ES4HV.MainTask.UpRPM = (int[])ES4HV.MainTask.UpRPM2.Clone();
-                    ES4HV.MainTask.DnRPM = (int[])ES4HV.MainTask.DnRPM2.Clone();
+                    Final = (int[])Final2.Clone();
+                    UpSPD = UpSPD2;
+                    DnSPD = DnSPD2;
+                    UpRPM = (int[])UpRPM2.Clone();
+                    DnRPM = (int[])DnRPM2.Clone();
                 }
                 PrevRpmMax = -1;
-                if ((ShiftIdx >= ES4HV.MainTask.Final.Length) || (SpeedIdx >= ES4HV.MainTask.Final.Length))
+                if ((ShiftIdx >= Final.Length) || (SpeedIdx >= Final.Length))
                 {
-                    ShiftIdx = SpeedIdx = ES4HV.MainTask.Final.Length - 1;
+                    ShiftIdx = SpeedIdx = Final.Length - 1;
                 }
             }
         }
@@ -355,7 +355,7 @@ namespace ES4HV
             public void Initialize()
             {
                 ConnectLog = "";
-                RecordingData = System.Collections.Queue.Synchronized(new System.Collections.Queue(MainTask.LOG_REC_MAX, 1.0F));
+                RecordingData = System.Collections.Queue.Synchronized(new System.Collections.Queue(LOG_REC_MAX, 1.0F));
             }
 
             public void Enqueue(ulong val)
@@ -460,8 +460,6 @@ namespace ES4HV
 
             TaskAlive = false;
             Terminated = true;
-
-            taskEnabled = false;
         }
 
         // -----------------
@@ -478,7 +476,7 @@ namespace ES4HV
         {
             localeString = System.Threading.Thread.CurrentThread.CurrentCulture + "";
             ServiceStartTime = DateTime.Now;
-            TargetFreq = 5512;
+            TargetFreq = EngineSound.BASE_FREQ;
             CurrentFreq = TargetFreq;
             TargetVolume = SettingVolume;
             CurrentVolume = TargetVolume;
@@ -495,7 +493,7 @@ namespace ES4HV
             SpeedMax = MAX_SPEED;
             RpmMax = MAX_RPM;
             SubVolume = 60;
-            ShiftVolume = LOG_REC_MAX;
+            ShiftVolume = 50;
             TurboVolume = 40;
             BlowoffVolume = 30;
             DebugStatus = "";
@@ -649,22 +647,20 @@ namespace ES4HV
                         continue;
                     }
 
-                    int SamplingInterval = taskInterval;
-
                     if (loopCount < 300000)
-                        loopCount += SamplingInterval;
+                        loopCount += taskInterval;
                     if (thrtlKeepCount < 300000)
-                        thrtlKeepCount += SamplingInterval;
-                    if (onDelay >= SamplingInterval)
-                        onDelay -= SamplingInterval;
+                        thrtlKeepCount += taskInterval;
+                    if (onDelay >= taskInterval)
+                        onDelay -= taskInterval;
                     else
                         onDelay = 0;
-                    if (offDelay >= SamplingInterval)
-                        offDelay -= SamplingInterval;
+                    if (offDelay >= taskInterval)
+                        offDelay -= taskInterval;
                     else
                         offDelay = 0;
-                    if (ctrlCount >= SamplingInterval)
-                        ctrlCount -= SamplingInterval;
+                    if (ctrlCount >= taskInterval)
+                        ctrlCount -= taskInterval;
                     else 
                         ctrlCount = 0;
     
@@ -731,7 +727,7 @@ namespace ES4HV
                     if (IsHybridMode() && !EvRun)
                     {
                         if ((CD.Latest.Speed > 0) &&
-                            ((PrevRpm > CD.Latest.Rpm && CD.Latest.Rpm < MAX_SPEED) ||
+                            ((PrevRpm > CD.Latest.Rpm && CD.Latest.Rpm < 320) ||
                             ((CD.Average.ThrottleRate < 10) && (CD.Latest.Rpm > MOTOR_RPM) && (CD.Latest.Rpm < 2000) && ((PrevRpm - CD.Latest.Rpm) > 600))))
                         {
                             // Engine Stall
@@ -800,7 +796,7 @@ namespace ES4HV
                         }
                         else if ((CD.Latest.Speed - CD.Previous[0].Speed) > 10)
                         {
-                            ShiftIdx = SpeedIdx = ES4HV.MainTask.Final.Length - 1;
+                            ShiftIdx = SpeedIdx = Final.Length - 1;
                         }
 
                         if (CD.Latest.Speed > 0 && CD.Latest.Throttle > 0)
@@ -813,31 +809,31 @@ namespace ES4HV
                         AdjustFinalRatio();
                         float fctr1 = GetRatio(ShiftPtRatio);
                         float fctr2 = 1f + CD.Latest.ThrottleRate / 100f;
-                        for (int _fg = 0; _fg < ES4HV.MainTask.Final.Length; _fg++)
+                        for (int gear = 0; gear < Final.Length; gear++)
                         {
-                            UpSPD[_fg] = (int)(((((ES4HV.MainTask.Final[_fg] > 0) ? ((float)ES4HV.MainTask.UpRPM[_fg] / ES4HV.MainTask.Final[_fg]) : 0))) * fctr1 * fctr2);
-                            DnSPD[_fg] = (int)(((((ES4HV.MainTask.Final[_fg] > 0) ? ((float)ES4HV.MainTask.DnRPM[_fg] / ES4HV.MainTask.Final[_fg]) : 0))) * fctr1);
+                            UpSPD[gear] = (int)(((Final[gear] > 0) ? ((float)UpRPM[gear] / Final[gear]) : 0) * fctr1 * fctr2);
+                            DnSPD[gear] = (int)(((Final[gear] > 0) ? ((float)DnRPM[gear] / Final[gear]) : 0) * fctr1);
                             
-                            if (ES4HV.MainTask.UpSPD[_fg] <= CD.Latest.Speed && CD.Latest.Speed < ES4HV.MainTask.UpSPD[_fg + 1])
+                            if (UpSPD[gear] <= CD.Latest.Speed && CD.Latest.Speed < UpSPD[gear + 1])
                             {
-                                SpeedIdx = (_fg > ShiftIdx + 1) ? ShiftIdx + 1 : _fg + (SportMode ? 0 : 1);
+                                SpeedIdx = (gear > ShiftIdx + 1) ? ShiftIdx + 1 : gear + (SportMode ? 0 : 1);
                             }
                         }
                         if (CD.Latest.Speed > 5 && SpeedIdx == 1)
                         {
                             SpeedIdx = 2;
                         }
-                        if ((ShiftIdx >= ES4HV.MainTask.Final.Length) || (SpeedIdx >= ES4HV.MainTask.Final.Length))
+                        if ((ShiftIdx >= Final.Length) || (SpeedIdx >= Final.Length))
                         {
-                            ShiftIdx = SpeedIdx = ES4HV.MainTask.Final.Length - 1;
+                            ShiftIdx = SpeedIdx = Final.Length - 1;
                         }
                         if (SpeedMax < 160)
                         {
                             SpeedMax = 160;
                         }
-                        if (SpeedIdx >= ES4HV.MainTask.Final.Length)
+                        if (SpeedIdx >= Final.Length)
                         {
-                            SpeedIdx = ES4HV.MainTask.Final.Length - 1;
+                            SpeedIdx = Final.Length - 1;
                         }
                         else if (SpeedIdx == 0 || ShiftIdx <= 0)
                         {
@@ -863,7 +859,7 @@ namespace ES4HV
                                 LastEvent = "▼Rpm>>VRpm   ";
                             }
                             else if (!Obd2ServerConnected && (CurrOpMode != OpMode.Electric) 
-                                && ShiftIdx > SpeedIdx && CD.Latest.Rpm > (CD.Latest.VRpm + (1200 - ShiftIdx * LOG_REC_MAX)) && thrtlDiff > 1)
+                                && ShiftIdx > SpeedIdx && CD.Latest.Rpm > (CD.Latest.VRpm + (1200 - ShiftIdx * 50)) && thrtlDiff > 1)
                             {
                                 fWillShiftUpOrDn = false;
                                 onDelay = 3000;
@@ -927,7 +923,7 @@ namespace ES4HV
                         }
 
                         if (!skipFlag && CD.Latest.VRpm > MOTOR_RPM 
-                            && ShiftIdx <= SpeedIdx && ShiftIdx < ES4HV.MainTask.Final.Length - 1)
+                            && ShiftIdx <= SpeedIdx && ShiftIdx < Final.Length - 1)
                         {
                             if (onDelay <= 0 || CD.Latest.VRpm > (RpmMax * 0.9f))
                             {
@@ -970,7 +966,7 @@ namespace ES4HV
                         {
                             // シフトアップ...
                             ShiftIdx++;
-                            TargetFreqEx = Convert.ToInt32(CurrentFreq / Math.Pow(1.059000015258789, 2));
+                            TargetFreqEx = Convert.ToInt32(CurrentFreq / Math.Pow(1.059f, 2));
                             loopCount = 0;
                             thrtlKeepCount = 0;
                             CurrentShiftVolume = CurrentVolume * (ShiftVolume / 100f);
@@ -1024,7 +1020,7 @@ namespace ES4HV
                                 delayRate = 1;
                             }
 
-                            TargetFreqEx = Convert.ToInt32(CurrentFreq * Math.Pow(1.059000015258789, 2));
+                            TargetFreqEx = Convert.ToInt32(CurrentFreq * Math.Pow(1.059f, 2));
                             CurrentShiftVolume = CurrentVolume * (ShiftVolume / 100f);
 
                             if (ReplayMode)
@@ -1057,8 +1053,8 @@ namespace ES4HV
                         {
                             CurrRpm = CD.Latest.Rpm + blipping;
                         }
-                        float tmp_rpm = ((!Obd2ServerConnected) && (CurrOpMode != MainTask.OpMode.Engine) && (CurrRpm < MOTOR_RPM)) ? MOTOR_RPM : CurrRpm;
-                        TargetFreq = 5512 + (int)((28664.998f / RpmMax) * tmp_rpm);
+                        float tmp_rpm = ((!Obd2ServerConnected) && (CurrOpMode != OpMode.Engine) && (CurrRpm < MOTOR_RPM)) ? MOTOR_RPM : CurrRpm;
+                        TargetFreq = EngineSound.BASE_FREQ + (int)((28664.998f / RpmMax) * tmp_rpm);
 
                         if ((CD.Latest.Speed > 0) && (CD.Latest.Speed < 7) && (CD.Latest.ThrottleRate > 0))
                         {
@@ -1067,7 +1063,7 @@ namespace ES4HV
 
                         if (AutoSoundTunning)
                         {
-                            loadVal = (int)(((float)TargetFreq - 5512) / 38588 * 10);
+                            loadVal = (int)(((float)TargetFreq - EngineSound.BASE_FREQ) / 38588 * 10);
                         }
                         else
                         {
@@ -1451,8 +1447,8 @@ namespace ES4HV
                         {
                             lock (LogLock)
                             {
-                                MainTask.CDLog.ConnectLog
-                                    = "MainProc:" + i + "." + sf.GetFileColumnNumber() + "[" + ex.Message + "]\n" + MainTask.CDLog.ConnectLog;
+                                CDLog.ConnectLog
+                                    = "MainProc:" + i + "." + sf.GetFileColumnNumber() + "[" + ex.Message + "]\n" + CDLog.ConnectLog;
                             }
                             ValueChanged(this, null);
                         }
@@ -1620,8 +1616,8 @@ namespace ES4HV
                         {
                             lock (LogLock)
                             {
-                                MainTask.CDLog.ConnectLog 
-                                    = "CommProc:" + i + "." + sf.GetFileColumnNumber() + "[" + ex.Message + "]\n" + MainTask.CDLog.ConnectLog;
+                                CDLog.ConnectLog 
+                                    = "CommProc:" + i + "." + sf.GetFileColumnNumber() + "[" + ex.Message + "]\n" + CDLog.ConnectLog;
                             }
                             ValueChanged(this, null);
                         }
@@ -1796,9 +1792,9 @@ namespace ES4HV
                         {
                             lock (LogLock)
                             {
-                                MainTask.CDLog.ConnectLog
+                                CDLog.ConnectLog
                                     = "ServProc:" + i + "." + sf.GetFileColumnNumber() + "[" + ex.Message + "]\n"
-                                    + MainTask.CDLog.ConnectLog;
+                                    + CDLog.ConnectLog;
                             }
                             ValueChanged(this, null);
                         }
@@ -1980,9 +1976,9 @@ namespace ES4HV
         {
             if (clearRecordingData)
             {
-                lock (MainTask.CDLog.RecordingData.SyncRoot)
+                lock (CDLog.RecordingData.SyncRoot)
                 {
-                    MainTask.CDLog.RecordingData.Clear();
+                    CDLog.RecordingData.Clear();
                 }
                 RecStartTime = DateTime.Now;
             }
@@ -2009,11 +2005,11 @@ namespace ES4HV
             CD.Initialize();
             taskEnabled = false;
 
-            if (clearRecordingData && (MainTask.CDLog.RecordingData != null))
+            if (clearRecordingData && (CDLog.RecordingData != null))
             {
-                lock (MainTask.CDLog.RecordingData.SyncRoot)
+                lock (CDLog.RecordingData.SyncRoot)
                 {
-                    MainTask.CDLog.RecordingData.Clear();
+                    CDLog.RecordingData.Clear();
                 }
                 RecStartTime = DateTime.Now;
             }
@@ -2120,7 +2116,7 @@ namespace ES4HV
         public void RecordAppVerAndSamplingrate(OpMode op, int rate)
         {
             ulong val = (ulong)(((int)(op+1)) * 1000000 + AppVersion * 1000 + rate);
-            MainTask.CDLog.Enqueue(18000000000000000000UL + val);
+            CDLog.Enqueue(18000000000000000000UL + val);
         }
     }
 }
