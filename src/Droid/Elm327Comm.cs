@@ -181,7 +181,6 @@ namespace ES4HV.Droid
                 TerminateTask();
             }
 
-            int step = 0;
             AutoReconnect = true;
             DateTime limitTime = DateTime.Now;
             if (EnableTcpIp)
@@ -199,19 +198,14 @@ namespace ES4HV.Droid
                 {
                     ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "[" + TargetIpAddress + ":" + TargetTcpPort + "] Connecting..." });
                     // Thanks; http://stackoverflow.com/questions/15079503/tcpclient-timeout
-                    step = 1;
                     tcpClient = new TcpClient();
-                    step = 2;
                     Task task = tcpClient.ConnectAsync(TargetIpAddress, port);
-                    step = 3;
                     // ConnectAsync has no timeout of its own, so the wait is capped at 8 seconds
                     // and raises WSAETIMEDOUT (10060) when it expires.
                     if (!task.Wait(8000, cancelRequestMain.Token)) throw new SocketException(10060);
-                    step = 4;
                     tcpStream = tcpClient.GetStream();
                     tcpStream.ReadTimeout = 10000;
                     tcpStream.WriteTimeout = 5000;
-                    step = 5;
                 }
                 catch (Exception e)
                 {
@@ -235,7 +229,6 @@ namespace ES4HV.Droid
             {
                 if (!EnableTcpIp)
                 {
-                    step = 1;
                     // 各処理が処理が既に完了しているかどうかを判定
                     // 複数回実行する可能性のある処理は、すでに一度実行したかによらず
                     // 改めて実行を行うと、以下の例外が生成されることがわかっている
@@ -245,13 +238,10 @@ namespace ES4HV.Droid
 
                     if (BtAdapter == null)
                     {
-                        step = 2;
                         BtAdapter = BluetoothAdapter.DefaultAdapter;
 
-                        step = 3;
                         if (BtAdapter == null) throw new Exception("No Bluetooth adapter found.");
 
-                        step = 4;
                         limitTime = DateTime.Now.AddMilliseconds(3000);
                         // Enabling the adapter is asynchronous, so its state is polled for up to 3
                         // seconds before giving up.
@@ -264,10 +254,8 @@ namespace ES4HV.Droid
                             }
                         }).Wait();
                     }
-                    step = 5;
-                    if ((BtAdapter.IsEnabled == false) && (BtAdapter.IsEnabled == false)) throw new Exception("Bluetooth adapter is not enabled.");
+                    if (BtAdapter.IsEnabled == false) throw new Exception("Bluetooth adapter is not enabled.");
 
-                    step = 6;
                     limitTime = DateTime.Now.AddMilliseconds(3000);
                     Task.Run(delegate ()
                     {
@@ -281,27 +269,21 @@ namespace ES4HV.Droid
                             Thread.Sleep(150);
                         }
                     }).Wait();
-                    step = 7;
                     if (BtDevice == null) throw new Exception("[" + name + "] device not found.");
 
-                    step = 8;
                     if (BtSocket != null) BtSocket.Close();
                     BtSocket = BtDevice.CreateRfcommSocketToServiceRecord(Java.Util.UUID.FromString(BT_UUID));
 
-                    step = 9;
                     if ((BtSocket != null) && (BtSocket.IsConnected == false))
                     {
                         ServiceMessageReceived(this, new Elm327CommMessageEventArgs() { Message = "[" + name + "] Connecting..." });
-                        step = 10;
                         Task task = BtSocket.ConnectAsync();
                         // The RFCOMM connect is limited to 13 seconds; cancelling the token aborts
                         // the wait.
                         if (!task.Wait(13000, cancelRequestMain.Token)) throw new SocketException(10060);
 
-                        step = 11;
                         if (!BtSocket.IsConnected) throw new SocketException(10060);
 
-                        step = 12;
                         // ペアリング時のみ当たる処理.
                         Task.Run(delegate() {
                             // This blocks until both streams are usable, with no time limit.
@@ -319,7 +301,6 @@ namespace ES4HV.Droid
                 recvTask = new Task(() => { receiverTask(); });
                 recvTask.Start();
 
-                step = 13;
                 BTServiceConnected(this, new EventArgs());
                 return true;
             }
@@ -481,7 +462,7 @@ namespace ES4HV.Droid
 
             if (!canWrite) return false;
 
-            if (!string.IsNullOrEmpty(command) == true)
+            if (!string.IsNullOrEmpty(command))
             {
                 // reset response data queue.
                 ResponseData.Clear();
@@ -1015,9 +996,9 @@ namespace ES4HV.Droid
         /// <param name="timeout">In ms</param>
         public string[] SendOBD2Command(long step, MainTask.OpMode mode, int timeout=2000)
         {
-            // Load and rpm are requested only outside VRPM_Srv mode or while recording; mode 0
-            // also suppresses them unless recording.
-            bool getLoad = (((int)mode != 0  && mode != MainTask.OpMode.VRPM_Srv) || (MainTask.RecEnabled));
+            // Load and rpm are requested only outside Electric and VRPM_Srv modes, or while
+            // recording.
+            bool getLoad = ((mode != MainTask.OpMode.Electric && mode != MainTask.OpMode.VRPM_Srv) || (MainTask.RecEnabled));
 
             List<string> buf = new List<string>();
             string prtPrefix = (ProtoDefArr[3] == "0" ? "0" : "2" );
@@ -1109,11 +1090,11 @@ namespace ES4HV.Droid
 
             try
             {
-                foreach (var send in values)
+                foreach (var line in values)
                 {
-                    if (!string.IsNullOrEmpty(send) && send.Length >= 6)
+                    if (!string.IsNullOrEmpty(line) && line.Length >= 6)
                     {
-                        string recv = send.Substring(2);
+                        string recv = line.Substring(2);
                         // An unrecognised PID consumes only its two-character id, so the following
                         // data bytes are then read as PIDs and the rest of the line can be
                         // misparsed; any parse exception is swallowed and the values set so far
@@ -1127,7 +1108,7 @@ namespace ES4HV.Droid
                                 // Engine speed is two bytes in quarter-rpm units, so 0x1AF8 = 6904
                                 // becomes 1726 rpm; it is capped at 9999.
                                 tmp = (Convert.ToInt32(recv.Substring(0, 4), 16) / 4);
-                                if (tmp > 9999) tmp = 9999;
+                                if (tmp > MainTask.MAX_RPM) tmp = MainTask.MAX_RPM;
                                 CD.Latest.Rpm = tmp;
                                 ret = true;
                                 recv = recv.Remove(0, 4);
@@ -1136,7 +1117,7 @@ namespace ES4HV.Droid
                             {
                                 // Speed is one byte in km/h, capped at 320 for display.
                                 tmp = Convert.ToInt32(recv.Substring(0, 2), 16);
-                                if (tmp > 320) tmp = 320;
+                                if (tmp > MainTask.MAX_SPEED) tmp = MainTask.MAX_SPEED;
                                 CD.Latest.Speed = tmp;
                                 ret = true;
                                 recv = recv.Remove(0, 2);
