@@ -218,7 +218,7 @@ namespace ES4HV
                 }
                 catch { }
             }
-            if ((int)Build.VERSION.SdkInt <= 19)
+            if (Build.VERSION.SdkInt <= BuildVersionCodes.Kitkat)
             {
                 Setting.EnableSub = false;
                 Setting.EnableShift = false;

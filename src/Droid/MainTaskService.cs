@@ -8,6 +8,7 @@ using Android.Locations;
 using ES4HV.Droid.Services;
 using Android.Media;
 using Android.Widget;
+using Android.Bluetooth;
 
 namespace ES4HV.Droid
 {
@@ -69,15 +70,15 @@ namespace ES4HV.Droid
             //------------------------------------------------------------------
             if (AudioDevBroadcast == null)
             {
-                IntentFilter FT = new IntentFilter();
-                FT.AddAction(AudioManager.ActionAudioBecomingNoisy);
-                FT.AddAction(Intent.ActionHeadsetPlug);
+                IntentFilter filter = new IntentFilter();
+                filter.AddAction(AudioManager.ActionAudioBecomingNoisy);
+                filter.AddAction(Intent.ActionHeadsetPlug);
                 // Bluetooth connection-state changes are included so switching to or from
                 // Bluetooth audio also triggers the mute and restart.
-                FT.AddAction("android.bluetooth.adapter.action.CONNECTION_STATE_CHANGED");
+                filter.AddAction(BluetoothAdapter.ActionConnectionStateChanged);
 
                 AudioDevBroadcast = new AudioEventReceiver();
-                RegisterReceiver(AudioDevBroadcast, FT);
+                RegisterReceiver(AudioDevBroadcast, filter);
             }
 
             //------------------------------------------------------------------
@@ -255,8 +256,6 @@ namespace ES4HV.Droid
             string messageText = (MainTask.Obd2ServerConnected) ? "OBD2 Server connected." : "Service running.";
             messageText += (" [" + MainTask.OpeMode.ToString() + "]");
 
-            string verString = "";
-
             PendingIntent resultPendingIntent =
                 Android.App.TaskStackBuilder.Create(context)
                     .AddNextIntent(new Intent(context, typeof(MainActivity)))
@@ -264,17 +263,17 @@ namespace ES4HV.Droid
 
             // From API 26 a notification must belong to a channel, so the channel is created
             // there. Creating an existing channel again leaves it in place.
-            if (((int)Android.OS.Build.VERSION.SdkInt) < 26)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.O)
             {
                 notiBuilder = new NotificationCompat.Builder(context)
-                        .SetContentTitle("ES4HV" + " (V" + MainActivity.APP_VERSION.ToString("D3") + verString + ")")
+                        .SetContentTitle(MainTask.APP_NAME + " (V" + MainActivity.APP_VERSION.ToString("D3") + ")")
                         .SetContentText(messageText)
                         .SetContentIntent(resultPendingIntent)
-                        .SetSmallIcon(ES4HV.Droid.Resource.Drawable.ic_notification);
+                        .SetSmallIcon(Resource.Drawable.ic_notification);
                 // The drawable id is reused as the notification id. Each call with the same id
                 // replaces the shown notification instead of adding a new one, so state changes
                 // update it in place.
-                StartForeground(ES4HV.Droid.Resource.Drawable.ic_notification, notiBuilder.Build());
+                StartForeground(Resource.Drawable.ic_notification, notiBuilder.Build());
             }
             else
             {
@@ -287,14 +286,14 @@ namespace ES4HV.Droid
                 manager.CreateNotificationChannel(channel);
 
                 Notification notification = new Notification.Builder(this, channelId)
-                        .SetContentTitle("ES4HV" + " (V" + MainActivity.APP_VERSION.ToString("D3") + verString + ")")
+                        .SetContentTitle(MainTask.APP_NAME + " (V" + MainActivity.APP_VERSION.ToString("D3") + ")")
                         .SetContentText(messageText)
-                        .SetSmallIcon(ES4HV.Droid.Resource.Drawable.ic_notification)
+                        .SetSmallIcon(Resource.Drawable.ic_notification)
                         .SetContentIntent(resultPendingIntent)
                         .SetOngoing(true)
                         .Build();
 
-                StartForeground(ES4HV.Droid.Resource.Drawable.ic_notification, notification);
+                StartForeground(Resource.Drawable.ic_notification, notification);
             }
         }
         //---------------------------------------------------------------------
@@ -362,7 +361,7 @@ namespace ES4HV.Droid
         /// <summary>
         /// The empty default handler lets ServiceConnected be raised without a null check.
         /// </summary>
-        public event EventHandler<EventArgs> ServiceConnected = (e, s) => { };
+        public event EventHandler<EventArgs> ServiceConnected = (sender, e) => { };
         public MainTaskServiceBinder Binder { get; private set; }
 
         public void OnServiceConnected(ComponentName name, IBinder binder)
@@ -372,7 +371,7 @@ namespace ES4HV.Droid
             // previous value.
             if (serviceBinder == null) return;
 
-            this.Binder = (MainTaskServiceBinder)binder;
+            this.Binder = serviceBinder;
             if (Binder.GetMainTaskInstance() != null)
             {
                 // Raised only when the binder actually carries a main task.

@@ -24,6 +24,7 @@ namespace Android.Bluetooth
     public sealed class BluetoothAdapter : Java.Lang.Object
     {
         public const string ActionDiscoveryFinished = "android.bluetooth.adapter.action.DISCOVERY_FINISHED";
+        public const string ActionConnectionStateChanged = "android.bluetooth.adapter.action.CONNECTION_STATE_CHANGED";
         public static BluetoothAdapter DefaultAdapter => new BluetoothAdapter();
 
         public bool IsEnabled => true;
