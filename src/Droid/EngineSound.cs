@@ -34,7 +34,7 @@ namespace ES4HV.Droid
         public static string TurboWave = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "EngineSounds", "Turbo.wav");
         public static string BlowoffWave = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "EngineSounds", "Blowoff.wav");
 
-        public event EventHandler<EngineSoundMessageEventArgs> ServiceMessageReceived = (e, s) => { };
+        public event EventHandler<EngineSoundMessageEventArgs> ServiceMessageReceived = (sender, e) => { };
 
         static EngineSound _singletonInstance = null;
         public bool MuteAllRequested = false;
@@ -71,13 +71,10 @@ namespace ES4HV.Droid
             {
                 using (var fileStream = System.IO.File.OpenRead(wavFile))
                 {
-                    using (var bytestream = new StreamReader(fileStream))
+                    using (var ms = new MemoryStream())
                     {
-                        using (var ms = new MemoryStream())
-                        {
-                            bytestream.BaseStream.CopyTo(ms);
-                            wav = ms.ToArray();
-                        }
+                        fileStream.CopyTo(ms);
+                        wav = ms.ToArray();
                     }
                 }
 
@@ -118,7 +115,7 @@ namespace ES4HV.Droid
                 }
                 MuteAllRequested = false;
 
-                int chunk_size_256;
+                int dataSize;
                 ChannelOut channel;
                 Android.Media.Encoding encoding;
                 int dataStart = 44;
@@ -127,7 +124,7 @@ namespace ES4HV.Droid
                     dataStart = 46; 
                 // Little-endian 32-bit data size from the 4 bytes before dataStart. For example,
                 // bytes 00 10 00 00 give 4096.
-                chunk_size_256 = ((bytes[dataStart - 1] * 256 * 256 * 256) + (bytes[dataStart - 2] * 256 * 256) + (bytes[dataStart - 3] * 256) + bytes[dataStart - 4]);
+                dataSize = ((bytes[dataStart - 1] * 256 * 256 * 256) + (bytes[dataStart - 2] * 256 * 256) + (bytes[dataStart - 3] * 256) + bytes[dataStart - 4]);
                 channel = bytes[22] == 1 ? ChannelOut.Mono : ChannelOut.Stereo;
                 encoding = bytes[34] == 8 ? Android.Media.Encoding.Pcm8bit : Android.Media.Encoding.Pcm16bit;    // 8bit  16bit
                 int minBufferSize = AudioTrack.GetMinBufferSize(SOUND_FREQ, channel, encoding);
@@ -140,16 +137,16 @@ namespace ES4HV.Droid
                 else
                     dataMul = 1;
 
-                data = new byte[chunk_size_256 * dataMul];
+                data = new byte[dataSize * dataMul];
                 int multiplier = 0;
                 int current = 0;
                 while (multiplier < dataMul)
                 {
-                    Array.Copy(bytes, dataStart, data, current, chunk_size_256);
+                    Array.Copy(bytes, dataStart, data, current, dataSize);
                     multiplier++;
-                    current += chunk_size_256;
+                    current += dataSize;
                 }
-                chunk_size_256 *= dataMul;
+                dataSize *= dataMul;
 
                 // Reverses by 2-byte frames. 16-bit samples keep their byte order. For 8-bit, a
                 // pair of single-byte samples is swapped, so the whole byte sequence is reversed.
@@ -175,7 +172,7 @@ namespace ES4HV.Droid
                 }
 
                 // Checked after doubling, so a short clip may pass only because it was duplicated.
-                if (chunk_size_256 < minBufferSize)
+                if (dataSize < minBufferSize)
                 {
                     ServiceMessageReceived(this, new EngineSoundMessageEventArgs { Message = "File is corrupted. (data shortage)" });
                     return;
@@ -183,7 +180,7 @@ namespace ES4HV.Droid
 
                 // Frames in the buffer of the mono track. For example, 8192 bytes of 16-bit give
                 // 8192/2 = 4096.
-                var samples = chunk_size_256 / (encoding == Android.Media.Encoding.Pcm8bit ? 1 : 2);
+                var samples = dataSize / (encoding == Android.Media.Encoding.Pcm8bit ? 1 : 2);
 
                 if (ATrack[(int)selector] == null)
                 {
@@ -194,7 +191,7 @@ namespace ES4HV.Droid
                         SOUND_FREQ,
                         ChannelOut.Mono,
                         encoding,
-                        chunk_size_256,
+                        dataSize,
                         AudioTrackMode.Static);
                 }
 
@@ -203,7 +200,7 @@ namespace ES4HV.Droid
                 ATrack[(int)selector].SetStereoVolume(0f, 0f);
                 ATrack[(int)selector].SetPlaybackRate(1);
                 CurrentFreq[(int)selector] = 1;
-                ATrack[(int)selector].Write(data, 0, chunk_size_256);
+                ATrack[(int)selector].Write(data, 0, dataSize);
                 // A loop count of -1 loops from frame 0 to samples without end.
                 ATrack[(int)selector].SetLoopPoints(0, samples, -1);
                 ATrack[(int)selector].Play();
@@ -395,7 +392,7 @@ namespace ES4HV.Droid
                 }
 
                 // SDK versions 19 and lower get only the Main track.
-                if ((int)Android.OS.Build.VERSION.SdkInt > 19)
+                if (Build.VERSION.SdkInt > BuildVersionCodes.Kitkat)
                 {
                     SetupAudioTrack(AudioSelect.Sub, wav, true);
                     SetFreqAndVolume(AudioSelect.Sub, BASE_FREQ, 0);
