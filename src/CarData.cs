@@ -84,7 +84,7 @@ namespace ES4HV
         // Previous[]よりAverageを計算する
         public void CalcCDAverage(int loopInterval)
         {
-            int i, buff;
+            int i, weight;
             int total;
 
             Average.Initialize();
@@ -92,17 +92,17 @@ namespace ES4HV
             int Count = ((this.Previous.Length) / (loopInterval / 100));     /* 平均対象数 */
             for (i = 0; i < Count; ++i)
             {
-                buff = Count - i;
-                total += buff;
-                this.Average.Speed += (Previous[i].Speed * buff);       /* 減衰平均 */
-                this.Average.Rpm += (Previous[i].Rpm * buff);
-                this.Average.VRpm += (Previous[i].VRpm * buff);
-                this.Average.Load += (Previous[i].Load * buff);
-                this.Average.Throttle += (Previous[i].Throttle * buff);
-                this.Average.Coolant += (Previous[i].Coolant * buff);
-                this.Average.Battery += (Previous[i].Battery * buff);
-                this.Average.ThrottleBase += (Previous[i].ThrottleBase * buff);      /* v1.9.6    */
-                this.Average.ThrottleRate += (Previous[i].ThrottleRate * buff);
+                weight = Count - i;
+                total += weight;
+                this.Average.Speed += (Previous[i].Speed * weight);       /* 減衰平均 */
+                this.Average.Rpm += (Previous[i].Rpm * weight);
+                this.Average.VRpm += (Previous[i].VRpm * weight);
+                this.Average.Load += (Previous[i].Load * weight);
+                this.Average.Throttle += (Previous[i].Throttle * weight);
+                this.Average.Coolant += (Previous[i].Coolant * weight);
+                this.Average.Battery += (Previous[i].Battery * weight);
+                this.Average.ThrottleBase += (Previous[i].ThrottleBase * weight);      /* v1.9.6    */
+                this.Average.ThrottleRate += (Previous[i].ThrottleRate * weight);
             }
             this.Average.Speed = this.Average.Speed / total;
             this.Average.Rpm = this.Average.Rpm / total;

@@ -98,7 +98,7 @@ namespace ES4HV.Droid
             }
 
             _applyButton = view.FindViewById<Button>(Resource.Id.buttonApply);
-            _applyButton.Click += (e, s) =>
+            _applyButton.Click += (sender, e) =>
                                       {
                                           DialogResult = true;
                                           DialogClose();
@@ -110,7 +110,7 @@ namespace ES4HV.Droid
                 _applyButton.Visibility = ViewStates.Gone;
 
             _closeButton = view.FindViewById<Button>(Resource.Id.buttonClose);
-            _closeButton.Click += (e, s) =>
+            _closeButton.Click += (sender, e) =>
                                       {
                                           DialogResult = false;
                                           DialogClose();
@@ -119,7 +119,7 @@ namespace ES4HV.Droid
             return view;
         }
 
-        public event EventHandler<EventArgs> OnDialogClosed = (e, s) => { };
+        public event EventHandler<EventArgs> OnDialogClosed = (sender, e) => { };
 
         /// <summary>
         /// Any configuration change dismisses the dialog and raises OnDialogClosed instead of
@@ -131,7 +131,7 @@ namespace ES4HV.Droid
         }
 
         /// <summary>
-        /// Dialog Clsoe on any Dialog
+        /// Closes the dialog, whichever way it is closed
         /// </summary>
         void DialogClose()
         {

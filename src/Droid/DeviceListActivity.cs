@@ -57,7 +57,7 @@ namespace ES4HV.Droid
             // Set result CANCELED in case the user backs out
             SetResult(Result.Canceled);
 
-            // Initialize the button to perform device discovery
+            // Initialize the button that chooses Wi-Fi instead of a paired device
             Button wifiButton = FindViewById<Button>(Resource.Id.button_wifi);
             wifiButton.Click += (sender, e) =>
                                     {
@@ -186,10 +186,10 @@ namespace ES4HV.Droid
 
         public class Receiver : BroadcastReceiver
         {
-            Activity _chat;
-            public Receiver(Activity chat)
+            Activity _activity;
+            public Receiver(Activity activity)
             {
-                _chat = chat;
+                _activity = activity;
             }
             public override void OnReceive(Context context, Intent intent)
             {
@@ -211,10 +211,10 @@ namespace ES4HV.Droid
                 // When discovery is finished, change the Activity title
                 else if (action == BluetoothAdapter.ActionDiscoveryFinished)
                 {
-                    _chat.SetTitle(Resource.String.select_device);
+                    _activity.SetTitle(Resource.String.select_device);
                     if (newDevicesArrayAdapter.Count == 0)
                     {
-                        string noDevices = _chat.Resources.GetText(Resource.String.none_found).ToString();
+                        string noDevices = _activity.Resources.GetText(Resource.String.none_found).ToString();
                         newDevicesArrayAdapter.Add(noDevices);
                     }
                 }

@@ -13,7 +13,7 @@ namespace ES4HV.Droid.Services
     [Service]
     public class LocationService : Service, ILocationListener
     {
-        public event EventHandler<LocationChangedEventArgs> LocationChanged = (e, s) => { };
+        public event EventHandler<LocationChangedEventArgs> LocationChanged = (sender, e) => { };
 
         private LocationManager locationManager;
 

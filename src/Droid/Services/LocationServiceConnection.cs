@@ -48,8 +48,8 @@ namespace ES4HV.Droid.Services
         /// <summary>
         /// Starting each event with an empty handler lets Invoke run with no subscribers.
         /// </summary>
-        public event EventHandler<GPSServiceMessageEventArgs> ServiceMessageReceived = (e, s) => { };
-        public event EventHandler<GPSServiceConnectedEventArgs> LocationServiceConnected = (e, s) => { };
+        public event EventHandler<GPSServiceMessageEventArgs> ServiceMessageReceived = (sender, e) => { };
+        public event EventHandler<GPSServiceConnectedEventArgs> LocationServiceConnected = (sender, e) => { };
 
         protected GpsService()
         {
@@ -159,7 +159,7 @@ namespace ES4HV.Droid.Services
     /// </summary>
     public class LocationServiceConnection : Java.Lang.Object, IServiceConnection
     {
-        public event EventHandler<GPSServiceConnectedEventArgs> ServiceConnected = (e, s) => { };
+        public event EventHandler<GPSServiceConnectedEventArgs> ServiceConnected = (sender, e) => { };
 
         public LocationServiceBinder Binder { get; private set; }
 
